@@ -71,5 +71,136 @@ namespace GenericUITileV2.Tests
                 Assert.Contains("showinhomepage=\"#false\" showinroompage=\"#true\"", ui);
             }
         }
+
+        [Fact]
+        public void TileTapAndButtonRaiseTheOppositeEventWithoutChangingState()
+        {
+            using (var tile = new Tile())
+            {
+                tile.Config(Porch);
+                tile.Reported.Clear();
+                Assert.False(tile.Do("toggleTile").IsError);
+                Assert.Equal(new[] { "event deviceOn" }, tile.Reported);
+                Assert.False(tile.Do("toggleButton").IsError);
+                Assert.Equal(new[] { "event deviceOn", "event deviceOn" }, tile.Reported);
+                Assert.Equal("Dark", tile.Read("status"));
+                Assert.True(tile.Do("noSuchCommand").IsError);
+            }
+        }
+
+        [Fact]
+        public void SetStateFromProgramsChangesStatusAndIcon()
+        {
+            using (var tile = new Tile())
+            {
+                tile.Config(Porch);
+                Assert.False(tile.Run("setStateOnOff", true).IsError);
+                Assert.Equal(("Lit", "icLightOn"), (tile.Read("status"), tile.Read("icon")));
+                Assert.Contains("status=Lit", tile.Reported);
+                tile.Run("setStateToggle");
+                Assert.Equal(("Dark", "icLightOff"), (tile.Read("status"), tile.Read("icon")));
+                Assert.True(tile.Run("setStateOnOff").IsError);
+                Assert.Equal("Dark", tile.Read("status"));
+            }
+        }
+
+        [Fact]
+        public void TriggerFromProgramsRaisesEventsOnly()
+        {
+            using (var tile = new Tile())
+            {
+                tile.Config(Porch);
+                tile.Reported.Clear();
+                tile.Run("triggerDeviceToggle");
+                tile.Run("triggerDeviceOnOff", false);
+                Assert.Equal(new[] { "event deviceOn", "event deviceOff" }, tile.Reported);
+                tile.Run("setStateOnOff", true);
+                tile.Reported.Clear();
+                tile.Run("triggerDeviceOnOff", false);
+                tile.Run("triggerDeviceToggle");
+                Assert.Equal(new[] { "event deviceOff", "event deviceOff" }, tile.Reported);
+                Assert.Equal("Lit", tile.Read("status"));
+            }
+        }
+
+        [Fact]
+        public void StateIsKeptAcrossRestartsUntilPersistenceIsOffOrTheDriverIsRemoved()
+        {
+            using (var tile = new Tile())
+            {
+                tile.Config(Porch);
+                tile.Run("setStateOnOff", true);
+                tile.Start();
+                tile.Config(Porch);
+                Assert.Equal("Lit", tile.Read("status"));
+
+                tile.Config(("PersistState", false));
+                Assert.False(File.Exists(tile.StateFile));
+                tile.Start();
+                tile.Config(Porch);
+                Assert.Equal("Dark", tile.Read("status"));
+
+                tile.Run("setStateOnOff", true);
+                Assert.True(File.Exists(tile.StateFile));
+                tile.Dispose();
+                Assert.False(File.Exists(tile.StateFile));
+            }
+        }
+
+        [Fact]
+        public void TitleChangeRenamesTheProgrammables()
+        {
+            using (var tile = new Tile())
+            {
+                tile.Config(Porch);
+                tile.Reported.Clear();
+                tile.Config(("MainPageTitle", "Garage"));
+                Assert.Contains("definition changed", tile.Reported);
+                Assert.Equal(new[] { "Garage On", "Garage Off" }, tile.Controller.ProgrammableEvents.Select(e => e.Value));
+                Assert.Equal(new[] { "Garage Set State", "Garage Set State Toggle", "Garage Trigger", "Garage Trigger Toggle" },
+                             tile.Controller.ProgrammableCommands.Select(c => c.Value));
+                Assert.False(tile.Run("setStateOnOff", true).IsError);
+            }
+        }
+
+        [Fact]
+        public void EmptyConfigurationValues()
+        {
+            using (var tile = new Tile())
+            {
+                tile.Config(Porch);
+                tile.Config(("OnIcon", ""), ("OnStatus", ""), ("MainPageTitle", ""));
+                tile.Run("setStateOnOff", true);
+                Assert.Equal(("", "icLightOn"), (tile.Read("status"), tile.Read("icon")));
+                Assert.Equal("Device On", tile.Controller.ProgrammableEvents.First().Value);
+            }
+        }
+
+        [Fact]
+        public void WrongLicenseKeyLeavesTheTileOnItsTrial()
+        {
+            using (var tile = new Tile())
+            {
+                tile.Config(Porch.Append(("LicenseKey", "ABCD-EFGH")).ToArray());
+                tile.Config(("LicenseKey", "ABCD-EFGH-IJKL"));
+                Assert.Equal("Dark", tile.Read("status"));
+                tile.Run("setStateOnOff", true);
+                Assert.Equal("Lit", tile.Read("status"));
+            }
+        }
+
+        [Fact]
+        public void DataFolderWithoutUiDefinitionStillWorks()
+        {
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            using (var tile = new Tile(folder))
+            {
+                tile.Config(Porch);
+                tile.Run("setStateOnOff", true);
+                Assert.Equal("Lit", tile.Read("status"));
+                Assert.Null(tile.Controller.GetPropertyValue("extension:uiDefinition"));
+            }
+            Directory.Delete(folder);
+        }
     }
 }
