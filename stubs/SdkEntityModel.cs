@@ -2,13 +2,13 @@
 // entity with its properties, commands and events, and the instances that the driver adds to it.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.EntityModel.Logging;
 using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
-using Crestron.SimplSharp.CrestronIO;
 
 namespace Crestron.DeviceDrivers.SDK.EntityModel
 {
@@ -191,7 +191,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             string path = directory == null ? null : Path.Combine(directory, "UiDefinition.xml");
             if (path == null || !File.Exists(path)) return null;
             logger.Log("UI definition loaded from " + path);
-            return new UiDefinitionProperty(System.IO.File.ReadAllText(path));
+            return new UiDefinitionProperty(File.ReadAllText(path));
         }
 
         public override DriverEntityValue? GetValue(object instance, object typeLookup) => new DriverEntityValue(_xml);
