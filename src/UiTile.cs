@@ -290,11 +290,13 @@ namespace GenericUITileV2
         private void SetDeviceStateOnOff(bool state)
         {
             // The lock keeps the write ordered against SetDeviceStateToggle's read-modify-write.
-            // The push and save run outside the lock, so two concurrent calls may save in either
-            // order.
-            lock (_stateLock) _deviceState = state;
+            // The save runs under it too, so the saved state is always the last one written.
+            lock (_stateLock)
+            {
+                _deviceState = state;
+                if (_persistState) SaveDeviceState(state);
+            }
             PushState();
-            if (_persistState) SaveDeviceState(state);
         }
 
         private void SetDeviceStateToggle()
@@ -306,9 +308,9 @@ namespace GenericUITileV2
                 // the same old value.
                 _deviceState = !_deviceState;
                 state = _deviceState;
+                if (_persistState) SaveDeviceState(state);
             }
             PushState();
-            if (_persistState) SaveDeviceState(state);
         }
 
         // Push the status and icon after a state change.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.SDK;
 using GenericUITileV2;
@@ -130,6 +131,20 @@ namespace GenericUITileV2.Tests
             {
                 tile.Config(Porch);
                 tile.Run("setStateOnOff", true);
+                tile.Start();
+                tile.Config(Porch);
+                Assert.Equal("Lit", tile.Read("status"));
+
+                // A set from another thread while the first set's change is pushed is the last one,
+                // and the one restored.
+                tile.Controller.PropertyChanged += (id, value) =>
+                {
+                    if (id != "status" || value.ToString() != "Dark") return;
+                    var other = new Thread(() => tile.Run("setStateOnOff", true));
+                    other.Start();
+                    other.Join();
+                };
+                tile.Run("setStateOnOff", false);
                 tile.Start();
                 tile.Config(Porch);
                 Assert.Equal("Lit", tile.Read("status"));
