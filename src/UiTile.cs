@@ -403,10 +403,10 @@ namespace GenericUITileV2
         private void RefreshUiDefinition(bool notify)
         {
             if (_uiDefinitionProperty == null) return;
-            string json = BuildUiXml();
-            if (string.IsNullOrEmpty(json)) return;
-            _uiDefinitionProperty.Value = new DriverEntityValue(json);
-            if (notify) NotifyPropertyChanged("extension:uiDefinition", new DriverEntityValue(json));
+            string xml = BuildUiXml();
+            if (string.IsNullOrEmpty(xml)) return;
+            _uiDefinitionProperty.Value = new DriverEntityValue(xml);
+            if (notify) NotifyPropertyChanged("extension:uiDefinition", new DriverEntityValue(xml));
         }
 
         // ----- State persistence (NVRAM) -----
