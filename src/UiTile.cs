@@ -491,8 +491,8 @@ namespace GenericUITileV2
 
                 if (TryGetConfig(values, "MainPageTitle", out string newTitle))
                 {
-                    string t = newTitle ?? "";
-                    if (t != _mainPageTitle) { _mainPageTitle = t; titleChanged = true; }
+                    string title = newTitle ?? "";
+                    if (title != _mainPageTitle) { _mainPageTitle = title; titleChanged = true; }
                 }
 
                 // An empty or null icon name is ignored and the previous icon is kept. Status
@@ -509,8 +509,8 @@ namespace GenericUITileV2
                 if (TryGetConfig(values, "OffStatus", out string newOffStatus) && newOffStatus != null)
                     _offStatus = newOffStatus;
 
-                if (TryGetConfig(values, "ShowInHome", out bool sih)) _showInHome = sih;
-                if (TryGetConfig(values, "ShowInRoom", out bool sir)) _showInRoom = sir;
+                if (TryGetConfig(values, "ShowInHome", out bool showInHome)) _showInHome = showInHome;
+                if (TryGetConfig(values, "ShowInRoom", out bool showInRoom)) _showInRoom = showInRoom;
 
                 // The license is re-evaluated on every apply from the stored key, even when
                 // LicenseKey was not in this batch. Clearing the key ends a previous license on
