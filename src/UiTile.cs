@@ -362,8 +362,7 @@ namespace GenericUITileV2
                 var showInRoom = tile.Attribute("showinroompage"); if (showInRoom != null) showInRoom.SetValue(_showInRoom ? "#true" : "#false");
 
                 // Serialize and prepend the <?xml?> declaration borrowed from the base document.
-                string body = doc.ToString();
-                return WithSourceDeclaration(body);
+                return WithSourceDeclaration(doc.ToString());
             }
             catch (Exception ex)
             {
@@ -739,8 +738,7 @@ namespace GenericUITileV2
                 var configurableDeviceDriver = new ConfigurableDriverEntity(deviceDriver.ControllerId,
                                                    deviceDriver, deviceDriver.ConfigurationController);
 
-                var deviceController = new DispatchingDeviceController(configurableDeviceDriver, args);
-                return deviceController;
+                return new DispatchingDeviceController(configurableDeviceDriver, args);
             }
             catch (Exception ex)
             {
